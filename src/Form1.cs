@@ -104,7 +104,7 @@ namespace WindowsFormsApp2
             // Opens a separate connection only to probe reachability. A SqlException, such as an
             // unreachable server or a refused login, maps to false, while any other exception
             // propagates to the caller.
-            var l_oConnection = new SqlConnection("Data Source=sqlserver.example;Initial Catalog=EVLANEX;Persist Security Info=True;User ID=sa;Password=<password>");
+            var l_oConnection = new SqlConnection(Properties.Settings.Default.EVLANEXConnectionString);
             try
             {
                 l_oConnection.Open();
@@ -119,7 +119,7 @@ namespace WindowsFormsApp2
         //hàm ghi dử liệu lên server SQL và kiểm tra MAC address máy tồn tại hay không và các điều kiện IP,USERNAME,COMPUTERNAME.
         public void WriteToData()
         {
-            SqlConnection myConnect = new SqlConnection("Data Source=sqlserver.example;Initial Catalog=EVLANEX;Persist Security Info=True;User ID=sa;Password=<password>");
+            SqlConnection myConnect = new SqlConnection(Properties.Settings.Default.EVLANEXConnectionString);
             // GetComponent keeps the value from the last WMI instance it enumerates, so with two
             // video controllers GPUname holds the second one's name.
             string CPUname = GetComponent("Win32_Processor", "Name");

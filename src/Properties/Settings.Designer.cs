@@ -13,5 +13,15 @@ namespace WindowsFormsApp2.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.SpecialSettingAttribute(global::System.Configuration.SpecialSetting.ConnectionString)]
+        [global::System.Configuration.DefaultSettingValueAttribute("Data Source=127.0.0.1,1433;Initial Catalog=EVLANEX;Persist Security Info=True;User ID=sa;Password=<password>")]
+        public string EVLANEXConnectionString {
+            get {
+                return ((string)(this["EVLANEXConnectionString"]));
+            }
+        }
     }
 }
