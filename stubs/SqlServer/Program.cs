@@ -56,7 +56,7 @@ void Serve(TcpClient client)
                         return;
                     }
                     string database = Tds.Text(payload, BitConverter.ToUInt16(payload, 68), BitConverter.ToUInt16(payload, 70) * 2);
-                    db = OpenDatabase(database == "" ? "master" : database);
+                    db = OpenDatabase(database);
                     Tds.Send(stream, Tds.LoginReply(database));
                     break;
                 case 0x01: // SQL batch, after its headers
@@ -68,9 +68,6 @@ void Serve(TcpClient client)
                     Tds.Send(stream, procedure == "10" || procedure.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase)
                         ? Execute(db, (string)parameters[0].Value, parameters.Skip(2), 0xFF, 0xFE)
                         : Tds.Error(2812, 16, "Could not find stored procedure '" + procedure + "'.", 0xFE));
-                    break;
-                case 0x06: // attention: acknowledge it
-                    Tds.Send(stream, Tds.Done(0xFD, 0x20, 0));
                     break;
             }
         }
