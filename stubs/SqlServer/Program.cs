@@ -98,12 +98,12 @@ SqliteConnection OpenDatabase(string name)
         Run(db, Tds.Translate(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "DeviceService.sql"))));
     // Values take their column's type as SQL Server converts them: a datetime given as text, such as
     // "12/16/2026 02:54:26", is stored in one sortable form, like one given as a datetime.
-    var columns = new List<string>();
+    var triggers = new List<string>();
     using (var query = new SqliteCommand("SELECT m.name, p.name FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type = 'table' AND lower(p.type) = 'datetime'", db))
     using (var reader = query.ExecuteReader())
         while (reader.Read())
-            columns.Add($"CREATE TEMP TRIGGER \"{reader.GetString(0)}_{reader.GetString(1)}\" AFTER INSERT ON main.\"{reader.GetString(0)}\" BEGIN UPDATE \"{reader.GetString(0)}\" SET \"{reader.GetString(1)}\" = sqldatetime(NEW.\"{reader.GetString(1)}\") WHERE rowid = NEW.rowid; END;");
-    columns.ForEach(trigger => Run(db, trigger));
+            triggers.Add($"CREATE TEMP TRIGGER \"{reader.GetString(0)}_{reader.GetString(1)}\" AFTER INSERT ON main.\"{reader.GetString(0)}\" BEGIN UPDATE \"{reader.GetString(0)}\" SET \"{reader.GetString(1)}\" = sqldatetime(NEW.\"{reader.GetString(1)}\") WHERE rowid = NEW.rowid; END;");
+    triggers.ForEach(trigger => Run(db, trigger));
     return db;
 }
 
@@ -116,30 +116,31 @@ void Run(SqliteConnection db, string sql)
 // Runs the SQL and answers with its result sets and row counts, or with the error it raised.
 byte[] Execute(SqliteConnection db, string sql, IEnumerable<(string Name, object Value)> parameters, byte inner, byte final)
 {
-    var reply = new BinaryWriter(new MemoryStream());
     try
     {
         using var command = new SqliteCommand(Tds.Translate(sql), db);
         foreach (var (name, value) in parameters)
             command.Parameters.AddWithValue(name, value ?? DBNull.Value);
         using SqliteDataReader reader = command.ExecuteReader();
-        do
+        return Tds.Bytes(reply =>
         {
-            if (reader.FieldCount == 0)
-                continue;
-            var types = Enumerable.Range(0, reader.FieldCount).Select(i => reader.GetDataTypeName(i).ToLowerInvariant()).ToArray();
-            Tds.ColumnMetadata(reply, types, Enumerable.Range(0, reader.FieldCount).Select(reader.GetName).ToArray());
-            long rows = 0;
-            for (; reader.Read(); rows++)
+            do
             {
-                reply.Write((byte)0xD1);
-                for (int i = 0; i < types.Length; i++)
-                    Tds.Value(reply, types[i], reader.GetValue(i));
-            }
-            reply.Write(Tds.Done(inner, 0x11, rows));
-        } while (reader.NextResult());
-        reply.Write(Tds.Done(final, reader.RecordsAffected >= 0 ? 0x10 : 0, Math.Max(reader.RecordsAffected, 0)));
-        return ((MemoryStream)reply.BaseStream).ToArray();
+                if (reader.FieldCount == 0)
+                    continue;
+                var types = Enumerable.Range(0, reader.FieldCount).Select(i => reader.GetDataTypeName(i).ToLowerInvariant()).ToArray();
+                Tds.ColumnMetadata(reply, types, Enumerable.Range(0, reader.FieldCount).Select(reader.GetName).ToArray());
+                long rows = 0;
+                for (; reader.Read(); rows++)
+                {
+                    reply.Write((byte)0xD1);
+                    for (int i = 0; i < types.Length; i++)
+                        Tds.Value(reply, types[i], reader.GetValue(i));
+                }
+                reply.Write(Tds.Done(inner, 0x11, rows));
+            } while (reader.NextResult());
+            reply.Write(Tds.Done(final, reader.RecordsAffected >= 0 ? 0x10 : 0, Math.Max(reader.RecordsAffected, 0)));
+        });
     }
     catch (Exception e)
     {

@@ -51,14 +51,23 @@ static class Tds
         return Regex.Replace(sql, @"\(max\)", "", RegexOptions.IgnoreCase);
     }
 
+    // The bytes that write puts out.
+    public static byte[] Bytes(Action<BinaryWriter> write)
+    {
+        var stream = new MemoryStream();
+        write(new BinaryWriter(stream));
+        return stream.ToArray();
+    }
+
     public static byte[] Done(byte token, int status, long rows)
     {
-        var done = new BinaryWriter(new MemoryStream());
-        done.Write(token);
-        done.Write((ushort)status);
-        done.Write((ushort)0);
-        done.Write(rows);
-        return ((MemoryStream)done.BaseStream).ToArray();
+        return Bytes(w =>
+        {
+            w.Write(token);
+            w.Write((ushort)status);
+            w.Write((ushort)0);
+            w.Write(rows);
+        });
     }
 
     // An ERROR token and the DONE that ends the reply with its error bit.
@@ -199,9 +208,7 @@ static class Tds
 
     static byte[] Token(byte type, Action<BinaryWriter> body)
     {
-        var content = new BinaryWriter(new MemoryStream());
-        body(content);
-        byte[] bytes = ((MemoryStream)content.BaseStream).ToArray();
+        byte[] bytes = Bytes(body);
         return new[] { type, (byte)bytes.Length, (byte)(bytes.Length >> 8) }.Concat(bytes).ToArray();
     }
 }
