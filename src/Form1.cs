@@ -299,11 +299,11 @@ namespace WindowsFormsApp2
                             // This branch is reached only when a row exists for this MAC, its
                             // compared fields differ, and the server probe just failed.
                             string line;
-                            // The fifteen fields follow the order the replay expects. Time uses
-                            // the current culture's format, RAM is the truncated figure, and
-                            // ComputerName is left out because the replay takes it from whoever
-                            // runs the replay.
-                            line = DateTime.Now.ToString() + "~" + NameComputer + "~" + NameUserComputer + "~" + isAdmin + "~" + Model_nameComputer + "~" + CPUname + "~" + GPUname + "~" + serialCPU + "~" + ramCapacity.ToString() + "~" + serialRAM + "~" + diskComputer + "~" + addressM + "~" + appList + "~" + diskInfor + "~" + ipEthenet + "," + ipWireless + "\n";
+                            // The fifteen fields follow the order the replay expects. Time is
+                            // written as ISO 8601, which the server reads the same in any language,
+                            // RAM is the truncated figure, and ComputerName is left out because the
+                            // replay takes it from whoever runs the replay.
+                            line = DateTime.Now.ToString("s") + "~" + NameComputer + "~" + NameUserComputer + "~" + isAdmin + "~" + Model_nameComputer + "~" + CPUname + "~" + GPUname + "~" + serialCPU + "~" + ramCapacity.ToString() + "~" + serialRAM + "~" + diskComputer + "~" + addressM + "~" + appList + "~" + diskInfor + "~" + ipEthenet + "," + ipWireless + "\n";
                             // AppendAllText creates the file if needed. The relative name resolves
                             // against the current working directory, the same place the replay
                             // reads from.

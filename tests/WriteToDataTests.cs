@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -191,6 +192,31 @@ public class WriteToDataTests : IDisposable
         Stop();
         Start();
         Assert.Equal(1, Rows().Rows.Count);
+    }
+
+    // A snapshot queued where the day comes first is replayed with its own time, not refused or turned around.
+    [Fact]
+    public void QueuedTimeIsReplayedAsWrittenWhateverTheCulture()
+    {
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("en-GB");
+        try
+        {
+            DateTime queued = DateTime.Now.AddSeconds(-1);
+            Start(singleUser: true);
+            Seed(new DateTime(2026, 1, 1), "another CPU");
+            form.WriteToData();
+            Stop();
+            Start();
+            form.WriteToData();
+            DataTable rows = Rows();
+            Assert.Equal(3, rows.Rows.Count);
+            Assert.InRange((DateTime)rows.Rows[1]["Time"], queued, DateTime.Now);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]
