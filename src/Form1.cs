@@ -391,12 +391,11 @@ namespace WindowsFormsApp2
             foreach (ManagementObject wmi_HD in moSearcher.Get())
             {
                 string size;
-                size = wmi_HD["Size"].ToString();
-                // Size is in bytes, so cutting the last nine digits is truncating division by
-                // 10^9: 500107862016 becomes "500". A value shorter than nine digits makes Remove
-                // throw.
-                size = size.Remove(size.Length - 9);
-                diskInfo = diskInfo + "Name: " + wmi_HD["Model"].ToString() + ". Serial: " + wmi_HD["SerialNumber"].ToString() + ". Size: " + size;
+                // Size is in bytes, and null for a drive without media, which counts as 0. It is
+                // divided by 10^9 and truncated: 500107862016 becomes "500".
+                size = (Convert.ToUInt64(wmi_HD["Size"]) / 1000000000).ToString();
+                // Convert.ToString turns a null model or serial into an empty string.
+                diskInfo = diskInfo + "Name: " + Convert.ToString(wmi_HD["Model"]) + ". Serial: " + Convert.ToString(wmi_HD["SerialNumber"]) + ". Size: " + size;
             }
             return diskInfo;
         }
