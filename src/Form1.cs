@@ -316,6 +316,8 @@ namespace WindowsFormsApp2
                     }
                 }
             }
+            // Closing the connection also closes the reader, whichever path ran above.
+            myConnect.Close();
         }
 
         //Hàm kiểm tra quyền admin
