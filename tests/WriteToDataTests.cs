@@ -177,26 +177,9 @@ public class WriteToDataTests : IDisposable
         Assert.Equal(queue, File.ReadAllText("Disconnect.txt"));
     }
 
+    // Queued where the day comes first, the snapshot is then replayed with its own time, not refused or turned around.
     [Fact]
-    public void RefusedProbeQueuesTheSnapshotAndAddsNoRow()
-    {
-        Start(singleUser: true);
-        Seed(DateTime.Now.AddDays(-1), "another CPU");
-        form.WriteToData();
-        Assert.StartsWith("NOT OK", output.ToString());
-        string[] fields = File.ReadAllText("Disconnect.txt").TrimEnd('\n').Split('~');
-        Assert.Equal(15, fields.Length);
-        Assert.Equal(Cpu, fields[5]);
-        Assert.Equal(form.GetMACAddress(), fields[11]);
-        Assert.Equal(Ethernet + "," + Wireless, fields[14]);
-        Stop();
-        Start();
-        Assert.Equal(1, Rows().Rows.Count);
-    }
-
-    // A snapshot queued where the day comes first is replayed with its own time, not refused or turned around.
-    [Fact]
-    public void QueuedTimeIsReplayedAsWrittenWhateverTheCulture()
+    public void RefusedProbeQueuesTheSnapshotAndAddsNoRowThenReplaysItWithItsOwnTime()
     {
         CultureInfo culture = CultureInfo.CurrentCulture;
         CultureInfo.CurrentCulture = new CultureInfo("en-GB");
@@ -204,10 +187,17 @@ public class WriteToDataTests : IDisposable
         {
             DateTime queued = DateTime.Now.AddSeconds(-1);
             Start(singleUser: true);
-            Seed(new DateTime(2026, 1, 1), "another CPU");
+            Seed(DateTime.Now.AddDays(-1), "another CPU");
             form.WriteToData();
+            Assert.StartsWith("NOT OK", output.ToString());
+            string[] fields = File.ReadAllText("Disconnect.txt").TrimEnd('\n').Split('~');
+            Assert.Equal(15, fields.Length);
+            Assert.Equal(Cpu, fields[5]);
+            Assert.Equal(form.GetMACAddress(), fields[11]);
+            Assert.Equal(Ethernet + "," + Wireless, fields[14]);
             Stop();
             Start();
+            Assert.Equal(1, Rows().Rows.Count);
             form.WriteToData();
             DataTable rows = Rows();
             Assert.Equal(3, rows.Rows.Count);
