@@ -25,23 +25,23 @@ namespace WindowsFormsApp2
         /// </summary>
         private void InitializeComponent()
         {
-            this.FenvaRix = new System.Windows.Forms.ListBox();
+            this.listBox1 = new System.Windows.Forms.ListBox();
             this.SuspendLayout();
             // 
-            // FenvaRix
+            // listBox1
             // 
-            this.FenvaRix.FormattingEnabled = true;
-            this.FenvaRix.Location = new System.Drawing.Point(1, 3);
-            this.FenvaRix.Name = "FenvaRix";
-            this.FenvaRix.Size = new System.Drawing.Size(189, 160);
-            this.FenvaRix.TabIndex = 0;
+            this.listBox1.FormattingEnabled = true;
+            this.listBox1.Location = new System.Drawing.Point(1, 3);
+            this.listBox1.Name = "listBox1";
+            this.listBox1.Size = new System.Drawing.Size(189, 160);
+            this.listBox1.TabIndex = 0;
             // 
             // Form1
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(120, 109);
-            this.Controls.Add(this.FenvaRix);
+            this.Controls.Add(this.listBox1);
             this.Name = "Form1";
             this.Text = "Form1";
             this.Load += new System.EventHandler(this.Form1_Show);
@@ -50,6 +50,6 @@ namespace WindowsFormsApp2
 
         }
 
-        private System.Windows.Forms.ListBox FenvaRix;
+        private System.Windows.Forms.ListBox listBox1;
     }
 }
