@@ -37,14 +37,14 @@ namespace WindowsFormsApp2
         /// The designer wires this to the Load event, so the window is hidden before it first
         /// paints.
         /// </summary>
-        private void Form1_Show(object sender, EventArgs e)
+        private void Form1_Load(object sender, EventArgs e)
         {
             this.Hide();
         }
 
 
         //Hàm load form chạy chương trình lấy thông số
-        private void Form1_Load(object sender, EventArgs e)
+        private void Form1_Shown(object sender, EventArgs e)
         {
             // The designer wires this to the Shown event. All collection and database work runs
             // synchronously on the UI thread, and Close on the main form ends Application.Run and
