@@ -124,7 +124,7 @@ namespace WindowsFormsApp2
             // video controllers GPUname holds the second one's name.
             string CPUname = GetComponent("Win32_Processor", "Name");
             string GPUname = GetComponent("Win32_VideoCOntroller", "Name");
-            string serialCPU = GetComponent("Win32_BaseBoard", "SerialNumber");
+            string serialBoard = GetComponent("Win32_BaseBoard", "SerialNumber");
             // Both calls read the baseboard serial number, so the Board and SeriRAM columns always
             // receive the same value.
             string serialRAM = GetComponent("Win32_BaseBoard", "SerialNumber");
@@ -282,7 +282,7 @@ namespace WindowsFormsApp2
                             insertCommand.Parameters.Add("@Model", Model_nameComputer);
                             insertCommand.Parameters.Add("@CPU", CPUname);
                             insertCommand.Parameters.Add("@GPU", GPUname);
-                            insertCommand.Parameters.Add("@Board", serialCPU);
+                            insertCommand.Parameters.Add("@Board", serialBoard);
                             insertCommand.Parameters.Add("@RAM", ramCapacity.ToString());
                             insertCommand.Parameters.Add("@SeriRAM", serialRAM);
                             insertCommand.Parameters.Add("@DiskComputer", diskComputer);
@@ -303,7 +303,7 @@ namespace WindowsFormsApp2
                             // written as ISO 8601, which the server reads the same in any language,
                             // RAM is the truncated figure, and ComputerName is left out because the
                             // replay takes it from whoever runs the replay.
-                            line = DateTime.Now.ToString("s") + "~" + NameComputer + "~" + NameUserComputer + "~" + isAdmin + "~" + Model_nameComputer + "~" + CPUname + "~" + GPUname + "~" + serialCPU + "~" + ramCapacity.ToString() + "~" + serialRAM + "~" + diskComputer + "~" + addressM + "~" + appList + "~" + diskInfor + "~" + ipEthenet + "," + ipWireless + "\n";
+                            line = DateTime.Now.ToString("s") + "~" + NameComputer + "~" + NameUserComputer + "~" + isAdmin + "~" + Model_nameComputer + "~" + CPUname + "~" + GPUname + "~" + serialBoard + "~" + ramCapacity.ToString() + "~" + serialRAM + "~" + diskComputer + "~" + addressM + "~" + appList + "~" + diskInfor + "~" + ipEthenet + "," + ipWireless + "\n";
                             // AppendAllText creates the file if needed. The relative name resolves
                             // against the current working directory, the same place the replay
                             // reads from.
@@ -443,19 +443,19 @@ namespace WindowsFormsApp2
         }
 
         //Tạo hàm lấy tất cả thông số cho máy tín
-        public string GetComponent(string hwclass, string systax)
+        public string GetComponent(string hwclass, string property)
         {
 
             // Runs a WQL "SELECT *" against root\CIMV2. It returns the named property of the last
             // instance enumerated, or an empty string if the class has no instances or the value
             // is null.
             ManagementObjectSearcher mos = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM " + hwclass);
-            string abc = "";
+            string value = "";
             foreach (ManagementObject mo in mos.Get())
             {
-                abc = Convert.ToString(mo[systax]);
+                value = Convert.ToString(mo[property]);
             }
-            return abc;
+            return value;
         }
 
         //Tạo hàm ghi line lấy dử liệu vào file text
