@@ -9,6 +9,8 @@ if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null; then
     apt-get install -y mono-complete xvfb
 fi
 export MONO_IOMAP=all
+# Windows always has this key; AppList opens it. Mono keeps LocalMachine here, in lower case.
+mkdir -p /etc/mono/registry/LocalMachine/software/microsoft/windows/currentversion/uninstall
 case "${1:-}" in
 test)
     dotnet build stubs/SqlServer
@@ -18,8 +20,6 @@ test)
 start)
     dotnet build stubs/SqlServer
     dotnet build src
-    # Windows always has this key; AppList opens it. Mono keeps LocalMachine here, in lower case.
-    mkdir -p /etc/mono/registry/LocalMachine/software/microsoft/windows/currentversion/uninstall
     mkdir -p run
     dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll --data run &
     server=$!
