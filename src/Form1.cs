@@ -153,14 +153,12 @@ namespace WindowsFormsApp2
             SqlCommand cmd = new SqlCommand("select * from DeviceService where MAC = @MAC Order by Time Desc", myConnect);
             cmd.CommandType = System.Data.CommandType.Text;
             cmd.Parameters.AddWithValue("@MAC", addressM);
-            SqlDataReader reader;
-            reader = cmd.ExecuteReader();
+            SqlDataReader reader = cmd.ExecuteReader();
             // When no row exists for this MAC, this if has no else, so nothing is inserted or
             // queued.
             if (reader.Read())
             {
-                string ID = reader["ID"].ToString();
-                int n = int.Parse(ID);
+                int n = int.Parse(reader["ID"].ToString());
                 // Only these seven fields are compared. A change limited to Model, Board, RAM,
                 // IsAdmin or DiskComputer keeps the old row and only refreshes its IP, and AppList
                 // and DiskInfor must match character for character, including enumeration order.
@@ -172,8 +170,7 @@ namespace WindowsFormsApp2
                     myConnect.Close();
                     myConnect.Open();
                     Console.WriteLine("Ok");
-                    SqlCommand updateIP;
-                    updateIP = new SqlCommand("update DeviceService SET IP=@IP where ID = @ID", myConnect);
+                    SqlCommand updateIP = new SqlCommand("update DeviceService SET IP=@IP where ID = @ID", myConnect);
                     updateIP.CommandType = System.Data.CommandType.Text;
 
                     updateIP.Parameters.AddWithValue("@ID", n);
@@ -240,7 +237,7 @@ namespace WindowsFormsApp2
                                         lineInsertCommand.Parameters.Add("@CPU", occurrencies[5]);
                                         lineInsertCommand.Parameters.Add("@GPU", occurrencies[6]);
                                         lineInsertCommand.Parameters.Add("@Board", occurrencies[7]);
-                                        lineInsertCommand.Parameters.Add("@RAM", occurrencies[8].ToString());
+                                        lineInsertCommand.Parameters.Add("@RAM", occurrencies[8]);
                                         lineInsertCommand.Parameters.Add("@SeriRAM", occurrencies[9]);
                                         lineInsertCommand.Parameters.Add("@DiskComputer", occurrencies[10]);
                                         lineInsertCommand.Parameters.Add("@MAC", occurrencies[11]);
@@ -298,12 +295,11 @@ namespace WindowsFormsApp2
                         {
                             // This branch is reached only when a row exists for this MAC, its
                             // compared fields differ, and the server probe just failed.
-                            string line;
                             // The fifteen fields follow the order the replay expects. Time is
                             // written as ISO 8601, which the server reads the same in any language,
                             // RAM is the truncated figure, and ComputerName is left out because the
                             // replay takes it from whoever runs the replay.
-                            line = DateTime.Now.ToString("s") + "~" + NameComputer + "~" + NameUserComputer + "~" + isAdmin + "~" + Model_nameComputer + "~" + CPUname + "~" + GPUname + "~" + serialBoard + "~" + ramCapacity.ToString() + "~" + serialRAM + "~" + diskComputer + "~" + addressM + "~" + appList + "~" + diskInfor + "~" + ipEthenet + "," + ipWireless + "\n";
+                            string line = DateTime.Now.ToString("s") + "~" + NameComputer + "~" + NameUserComputer + "~" + isAdmin + "~" + Model_nameComputer + "~" + CPUname + "~" + GPUname + "~" + serialBoard + "~" + ramCapacity.ToString() + "~" + serialRAM + "~" + diskComputer + "~" + addressM + "~" + appList + "~" + diskInfor + "~" + ipEthenet + "," + ipWireless + "\n";
                             // AppendAllText creates the file if needed. The relative name resolves
                             // against the current working directory, the same place the replay
                             // reads from.
@@ -328,9 +324,7 @@ namespace WindowsFormsApp2
             using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
             {
                 WindowsPrincipal principal = new WindowsPrincipal(identity);
-                bool ret;
-                ret = principal.IsInRole(WindowsBuiltInRole.Administrator);
-                return ret.ToString();
+                return principal.IsInRole(WindowsBuiltInRole.Administrator).ToString();
             }
         }
 
@@ -392,10 +386,9 @@ namespace WindowsFormsApp2
             string diskInfo = "";
             foreach (ManagementObject wmi_HD in moSearcher.Get())
             {
-                string size;
                 // Size is in bytes, and null for a drive without media, which counts as 0. It is
                 // divided by 10^9 and truncated: 500107862016 becomes "500".
-                size = (Convert.ToUInt64(wmi_HD["Size"]) / 1000000000).ToString();
+                string size = (Convert.ToUInt64(wmi_HD["Size"]) / 1000000000).ToString();
                 // Convert.ToString turns a null model or serial into an empty string.
                 diskInfo = diskInfo + "Name: " + Convert.ToString(wmi_HD["Model"]) + ". Serial: " + Convert.ToString(wmi_HD["SerialNumber"]) + ". Size: " + size;
             }
@@ -411,7 +404,7 @@ namespace WindowsFormsApp2
             string processOutput = "";
             foreach (DriveInfo d in drives)
             {
-                if (d.IsReady == true)
+                if (d.IsReady)
                 {
                     // Each drive adds its root name and its size in whole GiB with no separator. A
                     // 255,054,893,056-byte C: contributes "C:\237".
@@ -434,7 +427,6 @@ namespace WindowsFormsApp2
             {
                 if (sMacAddress == String.Empty)
                 {
-                    IPInterfaceProperties properties = adapter.GetIPProperties();
                     sMacAddress = adapter.GetPhysicalAddress().ToString();
 
                 }
